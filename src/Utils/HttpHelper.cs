@@ -1,0 +1,104 @@
+using System;
+using System.Diagnostics;
+using System.Net;
+using System.Net.Security;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using Microsoft.Win32;
+
+namespace AutoUpdate.Utils
+{
+    internal class HttpHelper
+    {
+        /// <summary>
+        /// Https安全验证
+        /// </summary>
+        private static RemoteCertificateValidationCallback remoteCallback;
+
+        /// <summary>
+        /// Http post请求
+        /// </summary>
+        /// <param name="request">请求字符串</param>
+        /// <returns>响应字符串</returns>
+        public static string Post(String url, String request)
+        {
+            String resJson = null;
+
+            using (var client = new WebClient())
+            {
+                client.Proxy = GetProxy();
+
+                if (remoteCallback == null)
+                {
+
+                    remoteCallback = new RemoteCertificateValidationCallback(CheckValidationResult);
+                }
+                ServicePointManager.ServerCertificateValidationCallback = remoteCallback;
+                try
+                {
+                    ServicePointManager.SecurityProtocol = SecurityProtocolType.Ssl3 | SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
+                }
+                catch (Exception)
+                {
+                }
+
+                client.Headers.Add("Content-Type", "application/json;charset=UTF-8");
+                client.Headers.Add("platformId", "PUBTAX_UPDATE_OAM");
+                client.Encoding = Encoding.UTF8;
+                try
+                {
+                    resJson = client.UploadString(url, "POST", request);
+                }
+                catch (Exception ex)
+                {
+                    Trace.TraceError("request tpass-gw-bapi error:{0}", ex.Message);
+                }
+
+            }
+
+            return resJson;
+        }
+
+        /// <summary>
+        /// 获取代理url
+        /// </summary>
+        /// <returns>代理网址</returns>
+        private static WebProxy GetProxy()
+        {
+            WebProxy proxy = null;
+            try
+            {
+                RegistryKey registyKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings");
+
+                if (registyKey != null
+                    && "1".Equals((String)(registyKey.GetValue("ProxyEnable"))))
+                {
+                    String proxyAddress = (String)(registyKey.GetValue("ProxyServer"));
+
+                    if (!String.IsNullOrEmpty(proxyAddress))
+                    {
+                        proxy = new WebProxy(proxyAddress,false);
+                    }
+                }
+            }
+            catch (Exception)
+            {
+            }
+
+            return proxy;
+        }
+
+        /// <summary>
+        /// 安全验证回调
+        /// </summary>
+        /// <param name="param0">引用验证回调方法的对象</param>
+        /// <param name="param1">用来验证</param>
+        /// <param name="param2">用于验证的证书链</param>
+        /// <param name="param3">与证书关联的错误</param>
+        /// <returns>验证结果</returns>
+        private static bool CheckValidationResult(Object param0, X509Certificate param1, X509Chain param2, SslPolicyErrors param3)
+        {
+            return param3 == SslPolicyErrors.None;
+        }
+    }
+}
