@@ -29,6 +29,7 @@ namespace AutoUpdate
             if (sp.NoGui)
             {
                 ProcessBLL.Instance.HandleNoGui(sp);
+                Shutdown();
                 return;
             }
 
@@ -38,6 +39,7 @@ namespace AutoUpdate
             // 否，自动更新进程自己保留
             if (ProcessBLL.Instance.ActiveMainwindowIfExists())
             {
+                Shutdown();
                 return;
             }
 

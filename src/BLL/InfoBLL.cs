@@ -97,7 +97,7 @@ namespace AutoUpdate.BLL
                     string[] subKeyNames = key.GetSubKeyNames();
                     foreach (var subKeyName in subKeyNames)
                     {
-                        key = Registry.LocalMachine.OpenSubKey(ConstString.FwkpRegistryKey + "/" + subKeyName);
+                        key = Registry.LocalMachine.OpenSubKey(ConstString.FwkpRegistryKey + "\\" + subKeyName);
                         string taxNoSub = (string)key.GetValue(ConstString.FwkpCodeKey);
                         int machineNoSub = 0;
                         int.TryParse((string)key.GetValue(ConstString.FwkpMachineKey), out machineNoSub);

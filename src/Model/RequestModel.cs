@@ -1,4 +1,5 @@
 using System;
+using AutoUpdate.Utils;
 
 namespace AutoUpdate.Model
 {

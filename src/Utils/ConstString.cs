@@ -244,6 +244,227 @@ namespace AutoUpdate.Utils
             }
         }
 
+        public static string AppId
+        {
+            get
+            {
+                return "AutoUpdate";
+            }
+        }
+
+        /// <summary>
+        /// 是否压缩：否
+        /// </summary>
+        public static string ZipCode
+        {
+            get
+            {
+                return "false";
+            }
+        }
+
+        /// <summary>
+        /// 是否加密：是
+        /// </summary>
+        public static string EncryptCode
+        {
+            get
+            {
+                return "true";
+            }
+        }
+
+        /// <summary>
+        /// 响应代码：0正常
+        /// </summary>
+        public static string ResponseCodeSuccess
+        {
+            get
+            {
+                return "0";
+            }
+        }
+
+        /// <summary>
+        /// 请求内容SM4密钥(读取前16字节)
+        /// </summary>
+        public static string ClientSecret
+        {
+            get
+            {
+                return "SM4_CLIENT_KEY_PLACEHOLDER";
+            }
+        }
+
+        /// <summary>
+        /// 响应内容SM4密钥(读取前16字节)
+        /// </summary>
+        public static string ServerSecret
+        {
+            get
+            {
+                return "SM4_SERVER_KEY_PLACEHOLDER";
+            }
+        }
+
+        /// <summary>
+        /// 安装信息SM4密钥(读取前16字节)
+        /// </summary>
+        public static string UploadInfoSecret
+        {
+            get
+            {
+                return "SM4_UPLOAD_KEY_PLACEHOLDER";
+            }
+        }
+
+        /// <summary>
+        /// Fwkp注册表中客户端日志目录
+        /// </summary>
+        public static string FwkpLog
+        {
+            get
+            {
+                return "LogPath";
+            }
+        }
+
+        /// <summary>
+        /// 安装参数中appid前缀
+        /// </summary>
+        public static string SilentInstallParam
+        {
+            get
+            {
+                return "--appid=";
+            }
+        }
+
+        public static string CheckUpdateFwkpCode
+        {
+            get
+            {
+                return "CheckUpdate taxNo:{0}";
+            }
+        }
+
+        public static string CheckUpdateRequestJson
+        {
+            get
+            {
+                return "CheckUpdate request content:{0}";
+            }
+        }
+
+        public static string ResponseError
+        {
+            get
+            {
+                return "CheckUpdate response error, code:{0}, message:{1}";
+            }
+        }
+
+        public static string ResponseNullError
+        {
+            get
+            {
+                return "CheckUpdate response content is null, code:{0}, message:{1}";
+            }
+        }
+
+        public static string ResponseNullError2
+        {
+            get
+            {
+                return "CheckUpdate response otherClient contains null";
+            }
+        }
+
+        public static string CheckUpdateInfo
+        {
+            get
+            {
+                return "CheckUpdate success, lastestVersion:{0}, downloadAddress:{1}, md5:{2}";
+            }
+        }
+
+        public static string DownloadUpdateError
+        {
+            get
+            {
+                return "DownloadUpdate error:{0}";
+            }
+        }
+
+        public static string DownloadUpdateFailure
+        {
+            get
+            {
+                return "DownloadUpdate failure";
+            }
+        }
+
+        public static string DownloadComponentError
+        {
+            get
+            {
+                return "Download component error:{0}";
+            }
+        }
+
+        public static string NtpError
+        {
+            get
+            {
+                return "GetNetworkTime error, no ntp server answered";
+            }
+        }
+
+        public static string ReadCacheDataSuccess
+        {
+            get
+            {
+                return "ReadCacheData success";
+            }
+        }
+
+        public static string ReadCacheDataFailure
+        {
+            get
+            {
+                return "ReadCacheData failure, cache is empty or expired";
+            }
+        }
+
+        public static string UpdateCacheDataSuccess
+        {
+            get
+            {
+                return "UpdateCacheData success";
+            }
+        }
+
+        public static string GetEnterpriseListSuccess
+        {
+            get
+            {
+                return "GetEnterpriseList success, count:{0}";
+            }
+        }
+
+        /// <summary>
+        /// 配置的ntp服务器，未配置时为null
+        /// </summary>
+        public static string NtpServer
+        {
+            get
+            {
+                return GetValue(
+                    XmlConstString.ExeConfigFilePath,
+                    XmlConstString.NtpServerValue);
+            }
+        }
+
         private static string GetValue(string path, string key)
         {
             Configuration configuration;

@@ -31,6 +31,7 @@ namespace AutoUpdate.Windows
                     timer.Stop();
                     ErrorMessage.Content = ConstString.CheckingError;
                     parent.SetPhase(MainWindow.UpdatePhase.UpdateFailedPage);
+                    return;
                 }
                 counter++;
                 if (HttpBLL.Instance.UpdateInfo == null)

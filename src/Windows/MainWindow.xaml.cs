@@ -148,7 +148,8 @@ namespace AutoUpdate.Windows
         public void NextStep()  //启动下一个页面
         {
             // This moves to the next enum value, for example DownloadingPage (4) to
-            // InstallUpdatePage (5). From UpdateFailedPage (10) there is no key 11.
+            // InstallUpdatePage (5). UpdateFailedPage (10) is the last page: no page calls NextStep
+            // once it is shown.
             up = up + 1;  //进入下一个页面
             // Only one page is shown at a time, so the old page is removed before the new one is
             // added.
