@@ -17,7 +17,7 @@ server=$!
 printf '%s\n' 'local stratum 8' 'allow 127.0.0.1' 'bindaddress 127.0.0.1' 'port 123' 'cmdport 0' \
     "pidfile $work/chronyd.pid" "driftfile $work/chrony.drift" > "$work/chrony.conf"
 chronyd -x -f "$work/chrony.conf"
-trap 'kill $server; kill "$(cat "$work/chronyd.pid")"; rm -rf "$work"' EXIT
+trap 'kill $server 2>/dev/null; kill "$(cat "$work/chronyd.pid")" 2>/dev/null; rm -rf "$work"' EXIT
 until (exec 3<>"/dev/tcp/127.0.0.1/$port") 2>/dev/null; do sleep 0.2; done
 
 dotnet test tests/AutoUpdate.Tests/AutoUpdate.Tests.csproj -c Release --no-build
