@@ -21,7 +21,7 @@ namespace AutoUpdate.Tests
 
         static void WriteReleases(params object[] clients)
         {
-            File.WriteAllBytes(Path.Combine(TestEnv.ServerDir, "setup.exe"), new byte[] { 1, 2, 3, 4, 5 });
+            File.WriteAllBytes(Path.Combine(TestEnv.ServerDir, "setup.exe"), Enumerable.Repeat((byte)7, 300000).ToArray());
             TestEnv.WriteReleases(new
             {
                 lastestVersion = "3.0.0",
@@ -96,7 +96,7 @@ namespace AutoUpdate.Tests
             HttpBLL.Instance.DownloadUpdate((s, e) => progress++, (s, e) => completed.Set());
 
             Assert.True(completed.WaitOne(10000));
-            Assert.True(progress > 0);
+            Assert.True(SpinWait.SpinUntil(() => progress > 0, 5000));
             Assert.Equal(HttpBLL.Instance.UpdateInfo.md5, Md5Helper.GetFileMd5Hash(ConstString.SetupFileName));
         }
 
