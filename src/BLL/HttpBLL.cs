@@ -36,7 +36,8 @@ namespace AutoUpdate.BLL
         public DateTime GetNetworkTime()
         {
             // ntp服务器
-            string[] ntpServerList = ConstString.NtpServer != null ? new string[] { ConstString.NtpServer } : new string[]
+            string configuredNtpServer = ConstString.NtpServer;
+            string[] ntpServerList = configuredNtpServer != null ? new string[] { configuredNtpServer } : new string[]
                                      {
                                          "210.72.145.44" /* 国家授时中心 */
                                          , "ntp1.aliyun.com"
