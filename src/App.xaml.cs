@@ -18,7 +18,7 @@ namespace AutoUpdate
 
             // 日志必须第一个初始化
             LogHelper.Init(billName);
-            System.Diagnostics.Trace.TraceInformation("方法参数：e.Args");
+            System.Diagnostics.Trace.TraceInformation("方法参数：{0}", string.Join(" ", e.Args));
 
             // 1.最先判断是否要自更新：在自更新后的新程序会接着走下面的流程； 自更新过程直接退出进程
             ProcessBLL.Instance.AutoUpdateMyself(e.Args);

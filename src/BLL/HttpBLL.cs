@@ -171,6 +171,7 @@ namespace AutoUpdate.BLL
             {
                 requestContent.cTaxNo = (string)key.GetValue(ConstString.FwkpCodeKey);
                 requestContent.cAreaCode = (string)key.GetValue(ConstString.FwkpOrgcodeKey);
+                key.Close();
             }
 
             if (param != null && param.TaxNo != null)

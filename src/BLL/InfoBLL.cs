@@ -97,6 +97,7 @@ namespace AutoUpdate.BLL
                     string[] subKeyNames = key.GetSubKeyNames();
                     foreach (var subKeyName in subKeyNames)
                     {
+                        key.Close();
                         key = Registry.LocalMachine.OpenSubKey(ConstString.FwkpRegistryKey + "\\" + subKeyName);
                         string taxNoSub = (string)key.GetValue(ConstString.FwkpCodeKey);
                         int machineNoSub = 0;
@@ -121,7 +122,7 @@ namespace AutoUpdate.BLL
                     }
 
 
-                    logPath = Path.Combine(logPath, "HLwkups");
+                    logPath = logPath == null ? null : Path.Combine(logPath, "HLwkups");
                     {
                         // 子机构(老税务UKey客户端)
                         if (Directory.Exists(logPath))
@@ -158,6 +159,7 @@ namespace AutoUpdate.BLL
                         }
                     }
                 }
+                key.Close();
             }
 
             Trace.TraceInformation(ConstString.GetEnterpriseListSuccess, enterpriseList.Count);

@@ -45,7 +45,10 @@ namespace AutoUpdate.BLL
                 return null;
             }
 
-            return (string)key.GetValue(ConstString.VersionKey);
+            using (key)
+            {
+                return (string)key.GetValue(ConstString.VersionKey);
+            }
         }
 
         /// <summary>

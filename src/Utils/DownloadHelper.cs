@@ -79,6 +79,7 @@ namespace AutoUpdate.Utils
                 }
             }
             FileStream stream = null;
+            Stream httpStream = null;
             long fileCouldUse = 0;
             string tempFile = localFile + ".AutoUpdate.temp." + fileLength.ToString();
 
@@ -130,7 +131,7 @@ namespace AutoUpdate.Utils
                     httpWebRequest.AddRange((int)fileCouldUse);
                 }
 
-                Stream httpStream = httpWebRequest.GetResponse().GetResponseStream();
+                httpStream = httpWebRequest.GetResponse().GetResponseStream();
                 httpStream.ReadTimeout = 10000;
 
                 // 设置缓冲数据大小为512字节
@@ -155,6 +156,10 @@ namespace AutoUpdate.Utils
                 if (stream != null)
                 {
                     stream.Close();
+                }
+                if (httpStream != null)
+                {
+                    httpStream.Close();
                 }
 
                 return false;
@@ -210,7 +215,7 @@ namespace AutoUpdate.Utils
                 RegistryKey registyKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings");
 
                 if (registyKey != null
-                    && "1".Equals((string)(registyKey.GetValue("ProxyEnable"))))
+                    && "1".Equals(Convert.ToString(registyKey.GetValue("ProxyEnable"))))
                 {
                     string proxyAddress = (string)(registyKey.GetValue("ProxyServer"));
 
@@ -218,6 +223,10 @@ namespace AutoUpdate.Utils
                     {
                         proxy = new WebProxy(proxyAddress, false);
                     }
+                }
+                if (registyKey != null)
+                {
+                    registyKey.Close();
                 }
             }
             catch (Exception)

@@ -71,7 +71,7 @@ namespace AutoUpdate.Utils
                 RegistryKey registyKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings");
 
                 if (registyKey != null
-                    && "1".Equals((String)(registyKey.GetValue("ProxyEnable"))))
+                    && "1".Equals(Convert.ToString(registyKey.GetValue("ProxyEnable"))))
                 {
                     String proxyAddress = (String)(registyKey.GetValue("ProxyServer"));
 
@@ -79,6 +79,10 @@ namespace AutoUpdate.Utils
                     {
                         proxy = new WebProxy(proxyAddress,false);
                     }
+                }
+                if (registyKey != null)
+                {
+                    registyKey.Close();
                 }
             }
             catch (Exception)

@@ -58,17 +58,23 @@ namespace AutoUpdate.Utils
             psi.FileName = fileName;
             psi.Arguments = args;
             psi.WorkingDirectory = workingDir;
-            Process p = Process.Start(psi);           
-            if (!waitForExit)
+            if (asAdmin)
             {
-                return -1;
+                psi.Verb = "runas";
             }
-            var isSuccess = p.WaitForExit(timeout);
-            if (!isSuccess)
+            using (Process p = Process.Start(psi))
             {
-                return -2;
-            }          
-            return p.ExitCode;
+                if (!waitForExit)
+                {
+                    return -1;
+                }
+                var isSuccess = p.WaitForExit(timeout);
+                if (!isSuccess)
+                {
+                    return -2;
+                }
+                return p.ExitCode;
+            }
         }
     }
 }

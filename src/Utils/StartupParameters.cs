@@ -24,7 +24,7 @@ namespace AutoUpdate.Utils
 
             if (args.Length >= 2 && !args[1].Equals("NoValue"))//TaxNo
             {
-                Trace.TraceInformation("TaxNo: {0}");
+                Trace.TraceInformation("TaxNo: {0}", args[1]);
                 TaxNo = args[1];
             }
 

@@ -93,9 +93,9 @@ namespace AutoUpdate.Windows
 
         private byte[] GetImageFromResponse(string url, string cookie = null)
         {
-            // Only a WebException whose message matches this exact localized text is retried.
-            // Every other error goes to the caller.
-            while (true)
+            // Only a WebException whose message matches this exact localized text is retried, at
+            // most twice. Every other error, and the third such one, goes to the caller.
+            for (int attempt = 1; ; attempt++)
             {
                 try
                 {
@@ -134,7 +134,7 @@ namespace AutoUpdate.Windows
                 {
                     // This compares the full message string, so it only matches when the system
                     // reports errors in that language.
-                    if (ex.Message == "服务器提交了协议冲突。 Section=ResponseStatusLine")
+                    if (ex.Message == "服务器提交了协议冲突。 Section=ResponseStatusLine" && attempt < 3)
                     {
                         continue;
                     }

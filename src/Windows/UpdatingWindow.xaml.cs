@@ -44,6 +44,14 @@ namespace AutoUpdate.Windows
                 }
                 this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, (Action)NextStep);
             };
+            worker.RunWorkerCompleted += delegate(object sender, RunWorkerCompletedEventArgs args)
+            {
+                if (args.Error != null)
+                {
+                    ErrorMessage.Content = ConstString.NotUpdateYet;
+                    parent.SetPhase(MainWindow.UpdatePhase.UpdateFailedPage);
+                }
+            };
             worker.RunWorkerAsync();
         }
     }

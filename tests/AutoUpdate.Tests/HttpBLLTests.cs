@@ -1,6 +1,7 @@
 using AutoUpdate.BLL;
 using AutoUpdate.Model;
 using AutoUpdate.Utils;
+using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -150,6 +151,57 @@ namespace AutoUpdate.Tests
             finally
             {
                 listener.Stop();
+            }
+        }
+
+        [Fact]
+        public void ChecksAndDownloadsGoThroughTheProxyOfTheInternetSettings()
+        {
+            // a proxy that sends every request, whatever its host, on to the update server stand-in
+            var proxy = new HttpListener();
+            proxy.Prefixes.Add("http://*:18798/");
+            proxy.Start();
+            new Thread(() =>
+            {
+                while (proxy.IsListening)
+                {
+                    try
+                    {
+                        var context = proxy.GetContext();
+                        byte[] body = new byte[0];
+                        using (var client = new WebClient { Proxy = null })
+                        {
+                            string url = TestEnv.ServerUrl + context.Request.Url.PathAndQuery.TrimStart('/');
+                            body = context.Request.HttpMethod == "POST"
+                                ? client.UploadData(url, new BinaryReader(context.Request.InputStream).ReadBytes((int)context.Request.ContentLength64))
+                                : client.DownloadData(url);
+                        }
+                        context.Response.ContentLength64 = body.Length;
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                        context.Response.Close();
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+            }) { IsBackground = true }.Start();
+            var settings = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings");
+            settings.SetValue("ProxyEnable", 1, RegistryValueKind.DWord);
+            settings.SetValue("ProxyServer", "127.0.0.1:18798");
+            WriteReleases();
+            TestEnv.WriteConfig("http://updates.invalid/api/UpdateCheck");
+            try
+            {
+                Assert.True(HttpBLL.Instance.CheckUpdate(null, null));
+                string local = Path.Combine(ConstString.UpdatePath, "setup.exe");
+                Assert.True(DownloadHelper.Instance.HttpDownload("http://updates.invalid/setup.exe", local));
+                Assert.Equal(HttpBLL.Instance.UpdateInfo.md5, Md5Helper.GetFileMd5Hash(local));
+            }
+            finally
+            {
+                settings.DeleteValue("ProxyEnable");
+                TestEnv.WriteConfig(TestEnv.ServerUrl + "api/UpdateCheck");
+                proxy.Stop();
             }
         }
 
