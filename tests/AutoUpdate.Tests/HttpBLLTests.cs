@@ -39,6 +39,32 @@ namespace AutoUpdate.Tests
             return new { appid, appName = appid, version = "1.0.0", initParam = "{appid}", processName = appid, package = appid, taxNos };
         }
 
+        /// <summary>A server on its own thread that answers every request with the body that answer gives.</summary>
+        static HttpListener Serve(string prefix, Func<HttpListenerRequest, byte[]> answer)
+        {
+            var listener = new HttpListener();
+            listener.Prefixes.Add(prefix);
+            listener.Start();
+            new Thread(() =>
+            {
+                while (listener.IsListening)
+                {
+                    try
+                    {
+                        var context = listener.GetContext();
+                        byte[] body = answer(context.Request);
+                        context.Response.ContentLength64 = body.Length;
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                        context.Response.Close();
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }
+            }) { IsBackground = true }.Start();
+            return listener;
+        }
+
         [Fact]
         public void CheckUpdateForTheWindowDecodesAddressAndDescription()
         {
@@ -120,27 +146,8 @@ namespace AutoUpdate.Tests
         public void HttpDownloadFailsWhenTheLengthDoesNotMatch()
         {
             // a server whose file shrinks between the length query and the download
-            var listener = new HttpListener();
-            listener.Prefixes.Add("http://127.0.0.1:18799/");
-            listener.Start();
             int requests = 0;
-            new Thread(() =>
-            {
-                while (listener.IsListening)
-                {
-                    try
-                    {
-                        var context = listener.GetContext();
-                        byte[] body = new byte[++requests == 1 ? 2000 : 1000];
-                        context.Response.ContentLength64 = body.Length;
-                        context.Response.OutputStream.Write(body, 0, body.Length);
-                        context.Response.Close();
-                    }
-                    catch (Exception)
-                    {
-                    }
-                }
-            }) { IsBackground = true }.Start();
+            var listener = Serve("http://127.0.0.1:18799/", request => new byte[++requests == 1 ? 2000 : 1000]);
             try
             {
                 string local = Path.Combine(ConstString.UpdatePath, "shrinking.bin");
@@ -158,33 +165,16 @@ namespace AutoUpdate.Tests
         public void ChecksAndDownloadsGoThroughTheProxyOfTheInternetSettings()
         {
             // a proxy that sends every request, whatever its host, on to the update server stand-in
-            var proxy = new HttpListener();
-            proxy.Prefixes.Add("http://*:18798/");
-            proxy.Start();
-            new Thread(() =>
+            var proxy = Serve("http://*:18798/", request =>
             {
-                while (proxy.IsListening)
+                using (var client = new WebClient { Proxy = null })
                 {
-                    try
-                    {
-                        var context = proxy.GetContext();
-                        byte[] body = new byte[0];
-                        using (var client = new WebClient { Proxy = null })
-                        {
-                            string url = TestEnv.ServerUrl + context.Request.Url.PathAndQuery.TrimStart('/');
-                            body = context.Request.HttpMethod == "POST"
-                                ? client.UploadData(url, new BinaryReader(context.Request.InputStream).ReadBytes((int)context.Request.ContentLength64))
-                                : client.DownloadData(url);
-                        }
-                        context.Response.ContentLength64 = body.Length;
-                        context.Response.OutputStream.Write(body, 0, body.Length);
-                        context.Response.Close();
-                    }
-                    catch (Exception)
-                    {
-                    }
+                    string url = TestEnv.ServerUrl + request.Url.PathAndQuery.TrimStart('/');
+                    return request.HttpMethod == "POST"
+                        ? client.UploadData(url, new BinaryReader(request.InputStream).ReadBytes((int)request.ContentLength64))
+                        : client.DownloadData(url);
                 }
-            }) { IsBackground = true }.Start();
+            });
             var settings = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings");
             settings.SetValue("ProxyEnable", 1, RegistryValueKind.DWord);
             settings.SetValue("ProxyServer", "127.0.0.1:18798");
