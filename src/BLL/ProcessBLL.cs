@@ -222,7 +222,7 @@ namespace AutoUpdate.BLL
 
             if (!string.IsNullOrEmpty(otherClient.processName))
             {
-                ProcessHelper.KillProcss(otherClient.processName);
+                ProcessHelper.KillProcess(otherClient.processName);
             }
             int exitCode = ProcessHelper.Run(localFile, InfoBLL.Instance.UpdateInitParam(otherClient.initParam, otherClient.appid), ConstString.UpdatePath, true, ConstString.DefaultTimeSpan);
             Trace.TraceInformation("Install {0} {1} exit code:{2}", otherClient.appid, otherClient.version, exitCode);

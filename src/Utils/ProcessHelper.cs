@@ -12,7 +12,7 @@ namespace AutoUpdate.Utils
         /// 杀死所有指定名进程
         /// </summary>
         /// <param name="name">进程名</param>
-        public static void KillProcss(string name)
+        public static void KillProcess(string name)
         {
             if (String.IsNullOrEmpty(name))
             {
