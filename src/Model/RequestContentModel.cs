@@ -56,16 +56,16 @@ namespace AutoUpdate.Model
         /// <summary>
         /// 软件名称 
         /// </summary>
-        private List<String> _cSoft;
+        private List<String> _cAppName;
         public List<String> cAppName
         {
             get
             {
-                return _cSoft;
+                return _cAppName;
             }
             set
             {
-                _cSoft = value;
+                _cAppName = value;
             }
         }
         /// <summary>

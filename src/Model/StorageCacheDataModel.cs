@@ -36,11 +36,11 @@ namespace AutoUpdate.Model
             set { _clientInfo = value; }
         }
         //多个企业信息列表Map
-        private Dictionary<string,List<EnterpriseInfo>> _EnterpriseListMap;
+        private Dictionary<string,List<EnterpriseInfo>> _enterpriseListMap;
         public Dictionary<string, List<EnterpriseInfo>> EnterpriseListMap
         {
-            get { return _EnterpriseListMap; }
-            set { _EnterpriseListMap = value; }
+            get { return _enterpriseListMap; }
+            set { _enterpriseListMap = value; }
         }
     }
 }

@@ -8,31 +8,31 @@ namespace AutoUpdate.Model
         /// <summary>
         /// 模块标识
         /// </summary>
-        private string _clientId;
+        private string _appid;
         public string appid
         {
             get
             {
-                return _clientId;
+                return _appid;
             }
             set
             {
-                _clientId = value;
+                _appid = value;
             }
         }
         /// <summary>
         /// 模块名称
         /// </summary>
-        private string _soft;
+        private string _appName;
         public string appName
         {
             get
             {
-                return _soft;
+                return _appName;
             }
             set
             {
-                _soft = value;
+                _appName = value;
             }
         }
         /// <summary>
