@@ -132,7 +132,7 @@ namespace AutoUpdate.BLL
                 {
                     if (otherClient == null)
                     {
-                        Trace.TraceError(ConstString.ResponseNullError2);
+                        Trace.TraceError(ConstString.ResponseOtherClientNullError);
                         return false;
                     }
                     otherClient.downloadAddress = Encoding.UTF8.GetString(Convert.FromBase64String(otherClient.downloadAddress));

@@ -372,7 +372,7 @@ namespace AutoUpdate.Utils
             }
         }
 
-        public static string ResponseNullError2
+        public static string ResponseOtherClientNullError
         {
             get
             {
