@@ -14,10 +14,10 @@ namespace AutoUpdate
         private void App_Startup(object sender, StartupEventArgs e)
         {
             Environment.CurrentDirectory = System.AppDomain.CurrentDomain.BaseDirectory;
-            string billName = (e.Args.Length >= 3 && !e.Args[2].Equals("None")) ? e.Args[2] : "updateLog";
+            string appid = (e.Args.Length >= 3 && !e.Args[2].Equals("None")) ? e.Args[2] : "updateLog";
 
             // 日志必须第一个初始化
-            LogHelper.Init(billName);
+            LogHelper.Init(appid);
             System.Diagnostics.Trace.TraceInformation("方法参数：{0}", string.Join(" ", e.Args));
 
             // 1.最先判断是否要自更新：在自更新后的新程序会接着走下面的流程； 自更新过程直接退出进程

@@ -128,16 +128,16 @@ namespace AutoUpdate.BLL
                         if (Directory.Exists(logPath))
                         {
                             DirectoryInfo directory = new DirectoryInfo(logPath);
-                            DirectoryInfo[] strs = directory.GetDirectories("*.*", SearchOption.TopDirectoryOnly);
-                            foreach (var str in strs)
+                            DirectoryInfo[] subDirectories = directory.GetDirectories("*.*", SearchOption.TopDirectoryOnly);
+                            foreach (var subDirectory in subDirectories)
                             {
                                 string taxNoSub2;
                                 int machineNoSub2;
-                                if (str.Name.Split('.').Length == 2)
+                                if (subDirectory.Name.Split('.').Length == 2)
                                 {
-                                    taxNoSub2 = str.Name.Split('.')[0];
+                                    taxNoSub2 = subDirectory.Name.Split('.')[0];
                                     machineNoSub2 = 0;
-                                    int.TryParse(str.Name.Split('.')[1], out machineNoSub2);
+                                    int.TryParse(subDirectory.Name.Split('.')[1], out machineNoSub2);
 
                                     if (!enterpriseList.Any(x => x.taxNo == taxNoSub2 && x.machineNo == machineNoSub2))
                                     {

@@ -68,21 +68,21 @@ namespace AutoUpdate.Utils
             WebProxy proxy = null;
             try
             {
-                RegistryKey registyKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings");
+                RegistryKey registryKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings");
 
-                if (registyKey != null
-                    && "1".Equals(Convert.ToString(registyKey.GetValue("ProxyEnable"))))
+                if (registryKey != null
+                    && "1".Equals(Convert.ToString(registryKey.GetValue("ProxyEnable"))))
                 {
-                    String proxyAddress = (String)(registyKey.GetValue("ProxyServer"));
+                    String proxyAddress = (String)(registryKey.GetValue("ProxyServer"));
 
                     if (!String.IsNullOrEmpty(proxyAddress))
                     {
                         proxy = new WebProxy(proxyAddress,false);
                     }
                 }
-                if (registyKey != null)
+                if (registryKey != null)
                 {
-                    registyKey.Close();
+                    registryKey.Close();
                 }
             }
             catch (Exception)
@@ -95,14 +95,14 @@ namespace AutoUpdate.Utils
         /// <summary>
         /// 安全验证回调
         /// </summary>
-        /// <param name="param0">引用验证回调方法的对象</param>
-        /// <param name="param1">用来验证</param>
-        /// <param name="param2">用于验证的证书链</param>
-        /// <param name="param3">与证书关联的错误</param>
+        /// <param name="sender">引用验证回调方法的对象</param>
+        /// <param name="certificate">用来验证</param>
+        /// <param name="chain">用于验证的证书链</param>
+        /// <param name="sslPolicyErrors">与证书关联的错误</param>
         /// <returns>验证结果</returns>
-        private static bool CheckValidationResult(Object param0, X509Certificate param1, X509Chain param2, SslPolicyErrors param3)
+        private static bool CheckValidationResult(Object sender, X509Certificate certificate, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
-            return param3 == SslPolicyErrors.None;
+            return sslPolicyErrors == SslPolicyErrors.None;
         }
     }
 }

@@ -13,22 +13,21 @@ namespace AutoUpdate.Utils
         /// <returns>若a小于b，返回小于0；若a等于b，返回0；若a大于b，返回大于0</returns>
         public static int Compare(string a, string b)
         {
-            char[] spliter = { '.' };
-            string[] actions = (a ?? string.Empty).TrimStart('v', 'V').Split(spliter);
-            string[] others = (b ?? string.Empty).TrimStart('v', 'V').Split(spliter);
-            int length = 0;
-            for (length = 0; length < actions.Length && length < others.Length; length++)
+            char[] separator = { '.' };
+            string[] aParts = (a ?? string.Empty).TrimStart('v', 'V').Split(separator);
+            string[] bParts = (b ?? string.Empty).TrimStart('v', 'V').Split(separator);
+            for (int index = 0; index < aParts.Length && index < bParts.Length; index++)
             {
-                int maxLength = Math.Max(actions[length].Length, others[length].Length);
-                var version1 = actions[length].PadLeft(maxLength, '0');
-                var version2 = others[length].PadLeft(maxLength, '0');
+                int maxLength = Math.Max(aParts[index].Length, bParts[index].Length);
+                var version1 = aParts[index].PadLeft(maxLength, '0');
+                var version2 = bParts[index].PadLeft(maxLength, '0');
                 var result = string.Compare(version1, version2, StringComparison.OrdinalIgnoreCase);
                 if (result != 0)
                 {
                     return result;
                 }
             }
-            return actions.Length - others.Length;
+            return aParts.Length - bParts.Length;
         }
     }
 }
