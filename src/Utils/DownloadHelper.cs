@@ -103,11 +103,11 @@ namespace AutoUpdate.Utils
                 }
                 else
                 {
-                    string lujingpath = Path.GetDirectoryName(localFile);
-                    string wjmpath = Path.GetFileName(localFile);
-                    DirectoryInfo directoryInfo = new DirectoryInfo(lujingpath);//文件夹路径    
+                    string directoryPath = Path.GetDirectoryName(localFile);
+                    string fileName = Path.GetFileName(localFile);
+                    DirectoryInfo directoryInfo = new DirectoryInfo(directoryPath);//文件夹路径    
                     //通过扩展名搜索文件
-                    FileInfo[] fileInfo = directoryInfo.GetFiles(wjmpath + ".AutoUpdate.temp.*", SearchOption.TopDirectoryOnly);
+                    FileInfo[] fileInfo = directoryInfo.GetFiles(fileName + ".AutoUpdate.temp.*", SearchOption.TopDirectoryOnly);
                     foreach (FileInfo singleFileInfo in fileInfo)
                     {
                         try
@@ -139,12 +139,12 @@ namespace AutoUpdate.Utils
                 int nCount = 0;
 
                 // 读取http数据流
-                nCount = httpStream.Read(byteBuff, 0, 512);
+                nCount = httpStream.Read(byteBuff, 0, byteBuff.Length);
 
                 while (nCount > 0)
                 {
                     stream.Write(byteBuff, 0, nCount);
-                    nCount = httpStream.Read(byteBuff, 0, 512);
+                    nCount = httpStream.Read(byteBuff, 0, byteBuff.Length);
                 }
 
                 fileCouldUse = stream.Length;
@@ -212,21 +212,21 @@ namespace AutoUpdate.Utils
             WebProxy proxy = null;
             try
             {
-                RegistryKey registyKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings");
+                RegistryKey registryKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Internet Settings");
 
-                if (registyKey != null
-                    && "1".Equals(Convert.ToString(registyKey.GetValue("ProxyEnable"))))
+                if (registryKey != null
+                    && "1".Equals(Convert.ToString(registryKey.GetValue("ProxyEnable"))))
                 {
-                    string proxyAddress = (string)(registyKey.GetValue("ProxyServer"));
+                    string proxyAddress = (string)(registryKey.GetValue("ProxyServer"));
 
                     if (!string.IsNullOrEmpty(proxyAddress))
                     {
                         proxy = new WebProxy(proxyAddress, false);
                     }
                 }
-                if (registyKey != null)
+                if (registryKey != null)
                 {
-                    registyKey.Close();
+                    registryKey.Close();
                 }
             }
             catch (Exception)
