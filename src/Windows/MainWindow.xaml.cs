@@ -39,7 +39,7 @@ namespace AutoUpdate.Windows
         /// throws. WelcomePage and ListLocalPage have none.
         /// </summary>
         readonly Dictionary<UpdatePhase, System.Windows.Controls.UserControl> phaseDict;
-        UpdatePhase up;
+        UpdatePhase currentPhase;
         public MainWindow()
         {
             try
@@ -54,7 +54,7 @@ namespace AutoUpdate.Windows
                 phaseDict.Add(UpdatePhase.UpdateResultPage, new UpdateResultWindow(this));
                 phaseDict.Add(UpdatePhase.UpdateToDatePage, new UpdateToDateWindow(this));
                 phaseDict.Add(UpdatePhase.UpdateFailedPage, new UpdateErrorWindow(this));
-                up = UpdatePhase.CheckingPage;
+                currentPhase = UpdatePhase.CheckingPage;
             }
             catch (Exception ex) 
             {
@@ -64,12 +64,12 @@ namespace AutoUpdate.Windows
                 // afterwards. NextStep from there would look up a missing key.
                 phaseDict = new Dictionary<UpdatePhase, System.Windows.Controls.UserControl>();
                 phaseDict.Add(UpdatePhase.UpdateFailedPage, new UpdateErrorWindow(this));
-                up = UpdatePhase.UpdateFailedPage;
+                currentPhase = UpdatePhase.UpdateFailedPage;
             }
             // This must run before SetPhase, because UserInterface and the image controls are only
             // created here.
             InitializeComponent();  
-            SetPhase(up);
+            SetPhase(currentPhase);
 
             // The header images are optional. Any failure leaves them blank and the window still
             // works.
@@ -114,19 +114,16 @@ namespace AutoUpdate.Windows
                         {
                             byte[] buffer = new byte[1024];
                             int count = 0;
-                            int readCount;
                             do
                             {
                                 // The first pass writes zero bytes because count starts at 0. Each
                                 // later pass writes the chunk read on the pass before, so the
                                 // final zero-length read adds nothing.
                                 memoryStream.Write(buffer, 0, count);
-                                readCount = stream.Read(buffer, 0, buffer.Length);
-                                count = readCount;
-                            } while (readCount != 0);
+                                count = stream.Read(buffer, 0, buffer.Length);
+                            } while (count != 0);
 
-                            var result = memoryStream.ToArray();
-                            return result;
+                            return memoryStream.ToArray();
                         }
                     }
                 }
@@ -150,22 +147,22 @@ namespace AutoUpdate.Windows
             // This moves to the next enum value, for example DownloadingPage (4) to
             // InstallUpdatePage (5). UpdateFailedPage (10) is the last page: no page calls NextStep
             // once it is shown.
-            up = up + 1;  //进入下一个页面
+            currentPhase = currentPhase + 1;  //进入下一个页面
             // Only one page is shown at a time, so the old page is removed before the new one is
             // added.
             UserInterface.Children.Clear();
-            UserInterface.Children.Add(phaseDict[up]);
-            (phaseDict[up] as IOperation).Init();
+            UserInterface.Children.Add(phaseDict[currentPhase]);
+            (phaseDict[currentPhase] as IOperation).Init();
         }
         /// <summary>
         /// 切换到指定的页面
         /// </summary>
-        public void SetPhase(UpdatePhase _up)
+        public void SetPhase(UpdatePhase phase)
         {
-            up = _up;
+            currentPhase = phase;
             UserInterface.Children.Clear();
-            UserInterface.Children.Add(phaseDict[up]);
-            (phaseDict[up] as IOperation).Init();
+            UserInterface.Children.Add(phaseDict[currentPhase]);
+            (phaseDict[currentPhase] as IOperation).Init();
            
         }
 
