@@ -16,7 +16,7 @@ namespace AutoUpdate.Utils
         public static string Encrypt(string input, string key)
         {
             byte[] plaintext = Encoding.UTF8.GetBytes(input);
-            byte[] result = new byte[(int)(plaintext.Length / 3 * 4 + 128)];
+            byte[] result = new byte[plaintext.Length / 3 * 4 + 128];
 
             SM4_encrypt_ecb(Encoding.UTF8.GetBytes(key), 1, plaintext, plaintext.Length, result);
 
@@ -28,7 +28,7 @@ namespace AutoUpdate.Utils
         public static string Decrypt(string input, string key)
         {
             byte[] ciphertext = Encoding.UTF8.GetBytes(input);
-            byte[] result = new byte[(int)(ciphertext.Length / 3 * 4 + 128)];
+            byte[] result = new byte[ciphertext.Length / 3 * 4 + 128];
 
             SM4_decrypt_ecb(Encoding.UTF8.GetBytes(key), 1, ciphertext, ciphertext.Length, result);
 

@@ -35,8 +35,7 @@ namespace AutoUpdate.Windows
 
         bool DetectProcess(string processName)
         {
-            Process[] temp = Process.GetProcessesByName(processName);
-            return temp.Length > 0;
+            return Process.GetProcessesByName(processName).Length > 0;
         }
 
         private void Timer_tick(object sender, EventArgs e)
@@ -71,9 +70,9 @@ namespace AutoUpdate.Windows
 
         private void Continue_Click(object sender, RoutedEventArgs e)
         {
-            var child = MessageBox.Show("发票管理系统正在运行，请在关闭发行端后重新检查更新。\r\n\r\n如果要继续升级，将结束发票管理系统可能带来数据丢失的风险。继续升级吗？",
+            var result = MessageBox.Show("发票管理系统正在运行，请在关闭发行端后重新检查更新。\r\n\r\n如果要继续升级，将结束发票管理系统可能带来数据丢失的风险。继续升级吗？",
                 "发行端正在运行", MessageBoxButton.OKCancel);
-            if (child == MessageBoxResult.OK)
+            if (result == MessageBoxResult.OK)
             {
                 var processes = Process.GetProcessesByName(ConstString.TaxCloudProcessName);
                 if (processes.Length > 0)
