@@ -26,13 +26,13 @@ namespace AutoUpdate.Windows
 
         private void NextStep()
         {
-            MainWindow parent = (MainWindow)(this.parent);
+            MainWindow parent = (MainWindow)this.parent;
             parent.NextStep();
         }
 
         public void Init()
         {
-            MainWindow parent = (MainWindow)(this.parent);
+            MainWindow parent = (MainWindow)this.parent;
             parent.ShowCloseButton(false);
             BackgroundWorker worker = new BackgroundWorker();
             worker.DoWork += delegate(object sender,DoWorkEventArgs args)
